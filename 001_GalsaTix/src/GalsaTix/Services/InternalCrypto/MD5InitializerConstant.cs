@@ -1,0 +1,13 @@
+namespace GalsaTix.Services.InternalCrypto
+{
+    /// <summary>
+    /// Standard MD5 initial state words A to D, from RFC 1321.
+    /// </summary>
+    internal enum MD5InitializerConstant : uint
+    {
+        A = 0x67452301,
+        B = 0xefcdab89,
+        C = 0x98badcfe,
+        D = 0x10325476
+    }
+}

@@ -1,0 +1,6 @@
+namespace GalsaTix.ViewModels {
+    /// <summary>
+    /// Receives the dialog's outcome as a bool, true when accepted.
+    /// </summary>
+    public delegate void DialogResultHandler(bool dialogResult);
+}
