@@ -1,4 +1,3 @@
-using GalsaTix.Services.ApiService;
 using GalsaTix.Services.InternalCrypto;
 using System;
 using System.Globalization;

@@ -1,9 +1,8 @@
 using System;
 using GalsaTix;
 using GalsaTix.Services.InternalCrypto;
-using GalsaTix.Services.ApiService;
+using GalsaTix.Services;
 using Views;
-using GalsaTix.Services.LogUpload;
 
 namespace GalsaTix
 {
@@ -25,11 +24,11 @@ namespace GalsaTix
 		{
 			get
 			{
-				return _licenseService.볽();
+				return _licenseService.OmitValidation;
 			}
 			set
 			{
-				_licenseService.볽(value);
+				_licenseService.OmitValidation = value;
 			}
 		}
 		public GalsaTix GetLicense(string licenseFilePath, bool suppressExceptions = true)
@@ -37,11 +36,11 @@ namespace GalsaTix
 			if (licenseFilePath == null)
 				throw new System.ArgumentNullException(Serifis.SI_028F);
 
-			return _licenseService.봆(licenseFilePath, suppressExceptions);
+			return _licenseService.ParseLicense(licenseFilePath, suppressExceptions);
 		}
         public GalsaTix[] GetLicense()
         {
-            return _licenseService.볙();
+            return _licenseService.ParseLicense();
         }
 
         public bool ValidateLicense(GalsaTix license, bool suppressExceptions = true)
@@ -49,48 +48,48 @@ namespace GalsaTix
 			if (license == null)
 				throw new System.ArgumentNullException(Serifis.SI_0112);
 
-			return _licenseService.볽(license, suppressExceptions);
+			return _licenseService.Validate(license, suppressExceptions);
 		}
 
 		public GalsaTix Activate(string licensid, string hardwareid)
 		{
-			return _licenseService.볽(licensid, hardwareid);
+			return _licenseService.ActivatePrivate(licensid, hardwareid);
 		}
 
         public string GetHardwareId()
         { 
-            return _licenseService.cy();
+            return _licenseService.GetHardwareIdPrivate();
         }
 
         public bool ShowActivationDialog()
         {
-            return _licenseService.봆();
+            return _licenseService.ShowDialog();
         }
 
 		public void UploadSoftwareInfo(string licensid, string harwareid, string softwareInfo)
         {
-            var service = new LogUploadService();
-            service.볽(licensid, harwareid , softwareInfo);
+            var service = new GalsaTixWebService();
+            service.UploadSoftwareInfo(licensid, harwareid , softwareInfo);
         }
 
 		public GalsaTix[] GetRelatedLicenses(string licenseid, string hardwareid, string applicationType, bool suppressExceptions = true)
         {
-			return _licenseService.볽(licenseid, hardwareid , applicationType, suppressExceptions);
+			return _licenseService.GetRelatedLicensesPrivate(licenseid, hardwareid , applicationType, suppressExceptions);
 		}
 
 		public GalsaTix[] GetLicensesByDevice(string serialNr, bool suppressExceptions = true)
 		{
-			return _licenseService.볽(serialNr, suppressExceptions);
+			return _licenseService.GetDeviceLicensesPrivate(serialNr, suppressExceptions);
 		}
 
 		public static CryptoHelper GetCrypto(string applicationType)
 		{
-			return GalsaTixService.봆(applicationType);
+			return GalsaTixService.GetCrypto(applicationType);
 		}
 
 		internal GalsaTix Activate(string licenseFile)
 		{
-			return _licenseService.볽(licenseFile);
+			return _licenseService.ActivatePrivate(licenseFile);
 		}
 
 	}

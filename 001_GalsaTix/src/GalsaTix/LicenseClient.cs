@@ -370,55 +370,6 @@ namespace GalsaTix
             return HardwareId.GetValue(Path.GetPathRoot(Environment.SystemDirectory));
         }
 
-        internal static CryptoHelper GetCrypto([NotNull] string algorithm)
-        {
-            algorithm = algorithm.ToLower();
-
-            if (algorithm == "twofish")
-            {
-                var helper = new CryptoHelper();
-                helper.IV = new byte[32];
-                return helper;
-            }
-
-            if (algorithm == "serpent")
-            {
-                var helper = new CryptoHelper();
-                helper.IV = new byte[32];
-                return helper;
-            }
-
-            if (algorithm == "safer+")
-            {
-                var helper = new CryptoHelper();
-                helper.IV = new byte[32];
-                return helper;
-            }
-
-            if (algorithm == "rijndael")
-            {
-                var helper = new CryptoHelper();
-                helper.IV = new byte[32];
-                return helper;
-            }
-
-            if (algorithm == "mars")
-            {
-                var helper = new CryptoHelper();
-                helper.IV = new byte[32];
-                return helper;
-            }
-
-            if (algorithm == "rc6")
-            {
-                var helper = new CryptoHelper();
-                helper.IV = new byte[32];
-                return helper;
-            }
-
-            return null;
-        }
-
         /// <summary>
         /// Bando nuskaityti informaciją iš failo. 
         /// </summary>

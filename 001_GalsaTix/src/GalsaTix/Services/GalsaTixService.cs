@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using GalsaTix.Services.InternalCrypto;
 
 namespace GalsaTix.Services
 {
@@ -94,6 +95,55 @@ namespace GalsaTix.Services
           throw;
       }
       return false;
+    }
+
+    internal static CryptoHelper GetCrypto(string algorithm)
+    {
+      algorithm = algorithm.ToLower();
+
+      if (algorithm == "twofish")
+      {
+        var helper = new CryptoHelper();
+        helper.IV = new byte[32];
+        return helper;
+      }
+
+      if (algorithm == "serpent")
+      {
+        var helper = new CryptoHelper();
+        helper.IV = new byte[32];
+        return helper;
+      }
+
+      if (algorithm == "safer+")
+      {
+        var helper = new CryptoHelper();
+        helper.IV = new byte[32];
+        return helper;
+      }
+
+      if (algorithm == "rijndael")
+      {
+        var helper = new CryptoHelper();
+        helper.IV = new byte[32];
+        return helper;
+      }
+
+      if (algorithm == "mars")
+      {
+        var helper = new CryptoHelper();
+        helper.IV = new byte[32];
+        return helper;
+      }
+
+      if (algorithm == "rc6")
+      {
+        var helper = new CryptoHelper();
+        helper.IV = new byte[32];
+        return helper;
+      }
+
+      return null;
     }
 
     internal GalsaTix[] GetRelatedLicensesPrivate(string licenseid, string hardwareid, string applicationType, bool suppressExceptions = true)

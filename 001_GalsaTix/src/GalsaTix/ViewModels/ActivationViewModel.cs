@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
-using GalsaTix.Services.Security;
 using Microsoft.Win32;
 
 namespace GalsaTix.ViewModels
@@ -223,7 +222,7 @@ namespace GalsaTix.ViewModels
                 }
 
                 var drive = System.IO.Path.GetPathRoot(directory);
-                HardwareId = 볽.HardwareIdentifier.GetHardwareId(drive);
+                HardwareId = HardwareInfo.GetDriveUId(drive);
             }
             catch (Exception ex)
             {
