@@ -123,11 +123,11 @@ namespace GalsaTix
       try
       {
         var xdoc = XDocument.Parse(Crypto.DecryptString(licenseContent, true));
-        if (!ignoreAppType && xdoc.Descendants("ApplicationType").First().Value != _applicationType)
+        if (!ignoreAppType && xdoc.Descendants(Serifis.SI_0040).First().Value != _applicationType)
           return null;
 
         var licenses = new List<GalsaTix>();
-        foreach (var element in xdoc.Descendants("GalsaTix"))
+        foreach (var element in xdoc.Descendants(Serifis.SI_005C))
         {
           var license = new GalsaTix();
           if (license.Read(element))

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using GalsaTix.Services.InternalCrypto;
+using Views;
 
 namespace GalsaTix.Services
 {
@@ -26,7 +27,7 @@ namespace GalsaTix.Services
 
     internal bool ShowDialog()
     {
-      return false;
+      return ActivationDialog.ShowDialog(_applicationType, _path);
     }
 
 
@@ -273,11 +274,11 @@ namespace GalsaTix.Services
       try
       {
         var xdoc = System.Xml.Linq.XDocument.Parse(Crypto.DecryptString(File.ReadAllText(licenseFilePath), true));
-        if (xdoc.Descendants("ApplicationType").First().Value != _applicationType)
+        if (xdoc.Descendants(Serifis.SI_0040).First().Value != _applicationType)
           return null;
 
         var license = new GalsaTix();
-        if (!license.Read(xdoc.Element("GalsaTix")))
+        if (!license.Read(xdoc.Element(Serifis.SI_005C)))
           return null;
 
         license.LicenseFilePath = licenseFilePath;

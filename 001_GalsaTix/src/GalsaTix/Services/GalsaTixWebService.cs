@@ -22,8 +22,17 @@ namespace GalsaTix.Services
         /// </summary>
         private string _availableEndpoint;
 
-        internal GalsaTixWebService() {
+        private readonly string _mainAddress = MainAddress;
+        private readonly string _backupAddress = BackupAddress;
 
+        /// <summary>
+        /// The environment variable GALSATIX_SERVER, when set, is the vendor server's base address,
+        /// and both addresses become its /licenses.
+        /// </summary>
+        internal GalsaTixWebService() {
+            var server = Environment.GetEnvironmentVariable("GALSATIX_SERVER");
+            if (!string.IsNullOrEmpty(server))
+                _mainAddress = _backupAddress = server.TrimEnd('/') + "/licenses";
         }
 
         /// <summary>
@@ -43,8 +52,8 @@ namespace GalsaTix.Services
                 // Any exception, including an HTTP error status, counts as the main server being
                 // unavailable.
                 using (var webClient = new LicenseWebClient(TimeSpan.FromSeconds(5))) {
-                    webClient.DownloadString(MainAddress);
-                    _availableEndpoint = MainAddress;
+                    webClient.DownloadString(_mainAddress);
+                    _availableEndpoint = _mainAddress;
                     
                     return true;
                 }
@@ -53,8 +62,8 @@ namespace GalsaTix.Services
 
             try {
                 using (var webClient = new LicenseWebClient(TimeSpan.FromSeconds(5))) {
-                    webClient.DownloadString(BackupAddress);
-                    _availableEndpoint = BackupAddress;
+                    webClient.DownloadString(_backupAddress);
+                    _availableEndpoint = _backupAddress;
 
                     return true;
                 }

@@ -88,7 +88,7 @@ namespace GalsaTix.Updates
             var step = Path.Combine(Path.GetTempPath(), "Stepper.exe");
             File.WriteAllBytes(step, Resources.StepLauncher);
 
-            var start = new ProcessStartInfo(step, string.Format(@" -pid:{0} -file:""{1}"" -cp:""{2}"" -exe:""{3}"" -arg:""{4}""",
+            var start = new ProcessStartInfo(step, string.Format(@"{0} ""{1}"" ""{2}"" ""{3}"" ""{4}""",
                 Process.GetCurrentProcess().Id,
                 filePath,
                 "",
