@@ -6,6 +6,7 @@ using Xunit;
 
 namespace GalsaTix.Tests
 {
+    [Collection(ServerCollection.Name)]
     public class LicenseTests
     {
         private const string Unreadable = "tai ne licencija";
@@ -39,13 +40,6 @@ namespace GalsaTix.Tests
         private static string Day(int fromToday)
         {
             return DateTime.Today.AddDays(fromToday).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        }
-
-        private static string TempFolder()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
         }
 
         [Fact]
@@ -106,7 +100,7 @@ namespace GalsaTix.Tests
         [Fact]
         public void GetLicenseOfAnUnreadableFileIsNullOrThrows()
         {
-            var file = Path.Combine(TempFolder(), "a.alic");
+            var file = Path.Combine(ServerFixture.TempFolder(), "a.alic");
             File.WriteAllText(file, Unreadable);
             var manager = new GalsaTixManager("App", Path.GetDirectoryName(file));
 
@@ -117,8 +111,8 @@ namespace GalsaTix.Tests
         [Fact]
         public void ActivateOfAFileThrowsWhenItIsUnreadableOrMissing()
         {
-            var folder = TempFolder();
-            var file = Path.Combine(TempFolder(), "a.license");
+            var folder = ServerFixture.TempFolder();
+            var file = Path.Combine(ServerFixture.TempFolder(), "a.license");
             File.WriteAllText(file, Unreadable);
             var manager = new GalsaTixManager("App", folder);
 
@@ -129,7 +123,7 @@ namespace GalsaTix.Tests
         [Fact]
         public void GetLicenseOfAFolderOfUnreadableFilesIsEmpty()
         {
-            var folder = TempFolder();
+            var folder = ServerFixture.TempFolder();
             File.WriteAllText(Path.Combine(folder, "a.alic"), Unreadable);
             File.WriteAllText(Path.Combine(folder, "b.alic"), Unreadable);
 
