@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 
 namespace StepLauncher
 {
@@ -33,7 +34,9 @@ namespace StepLauncher
                 // the commands run at once.
                 return;
             }
-            p.WaitForExit();
+            // Polled, as Mono's WaitForExit returns at once for a process that is not our child.
+            while (!p.HasExited)
+                Thread.Sleep(100);
         }
 
         static void Main(string[] args)

@@ -24,13 +24,17 @@ namespace GalsaTix.Tests
         }
 
         [Fact]
-        public void MainWaitsForThePidRunsEachPairInTurnAndStartsTheLast()
+        public void StepLauncherWaitsForAProcessNotItsOwnRunsEachPairInTurnAndStartsTheLast()
         {
             var log = Path.GetTempFileName();
-            var waited = Process.Start("/bin/sh", Append("waited", log) + " ; sleep 1");
-            Thread.Sleep(200);
+            var waited = Process.Start("/bin/sh", $"-c \"sleep 1; echo waited >> '{log}'\"");
 
-            RunMain(waited.Id.ToString(), "/bin/sh", "-c \"sleep 0.3; echo first >> '" + log + "'\"", "/bin/sh", Append("second", log), "/bin/sh", "-c \"sleep 0.5; echo last >> '" + log + "'\"");
+            var launcher = Process.Start(new ProcessStartInfo(typeof(Extensions).Assembly.Location,
+                $@"{waited.Id} ""/bin/sh"" ""-c 'sleep 0.3; echo first >> {log}'"" ""/bin/sh"" ""-c 'echo second >> {log}'"" ""/bin/sh"" ""-c 'sleep 0.5; echo last >> {log}'""")
+            {
+                CreateNoWindow = true,
+            });
+            Assert.True(launcher.WaitForExit(10000));
 
             Assert.True(waited.HasExited);
             Assert.Equal(new[] { "waited", "first", "second" }, File.ReadAllLines(log));
