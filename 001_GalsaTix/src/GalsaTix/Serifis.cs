@@ -7,12 +7,18 @@ namespace GalsaTix
     /// </summary>
     internal static class Serifis
     {
+        internal const string Piece_007A = nameof(Piece_007A);
+        internal const string Piece_007E = nameof(Piece_007E);
+        internal const string Piece_0455 = nameof(Piece_0455);
         internal const string SI_0030 = nameof(SI_0030);
         internal const string SI_0040 = nameof(SI_0040);
         internal const string SI_005C = nameof(SI_005C);
         internal const string SI_0061 = nameof(SI_0061);
         internal const string SI_0112 = nameof(SI_0112);
+        internal const string SI_0132 = nameof(SI_0132);
+        internal const string SI_0139 = nameof(SI_0139);
         internal const string SI_0161 = nameof(SI_0161);
+        internal const string SI_0169 = nameof(SI_0169);
         internal const string SI_01B7 = nameof(SI_01B7);
         internal const string SI_01D6 = nameof(SI_01D6);
         internal const string SI_01EF = nameof(SI_01EF);
