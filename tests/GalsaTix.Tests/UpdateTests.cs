@@ -14,5 +14,13 @@ namespace GalsaTix.Tests
             var error = Assert.Throws<Exception>(() => new UpdateManager().InstallUpdate(update, new RestartUpdateBootStrapper()));
             Assert.Equal("Nepavyko paleisti atnaujinimo failo procesoriaus", error.Message);
         }
+
+        [Fact]
+        public void GetProductVersionReadsTheAssemblyVersion()
+        {
+            var assembly = typeof(UpdateManager).Assembly;
+
+            Assert.Equal(assembly.GetName().Version.ToString(), assembly.GetProductVersion());
+        }
     }
 }

@@ -51,10 +51,10 @@ namespace GalsaTix.Updates
 
         public static string GetProductVersion(this Assembly assembly)
         {
-            var attribute = assembly.GetAssemblyAttribute<AssemblyVersionAttribute>();
-            if (attribute != null)
+            var version = assembly.GetName().Version;
+            if (version != null)
             {
-                return attribute.Version;
+                return version.ToString();
             }
             return null;
         }

@@ -25,7 +25,7 @@ namespace GalsaTix.Updates
 @echo off
 
 echo Updating...
-start """" ""{0}"" /passive
+start """" /wait ""{0}"" /passive
 start ""3D Print"" ""{1}""
 
 (goto) 2>nul & del ""%~f0""

@@ -153,6 +153,16 @@ namespace GalsaTix.Updates
                 return;
             }
 
+            if (string.IsNullOrEmpty(ApplicationType))
+            {
+                throw new Exception("Nenurodytas aplikacijos tipas.");
+            }
+
+            if (ApplicationVersion == null)
+            {
+                throw new Exception("Nenurodyta aplikacijos versija.");
+            }
+
             try
             {
                 _serviceClient = new UpdateCenterClientBeta(ServiceAddress);
@@ -163,16 +173,6 @@ namespace GalsaTix.Updates
                 throw new Exception(
                     "Nepavyko prisijungti prie pranešimų apie atnaujinimus serviso ar neatitinka servisų sąsajos. ",
                     ex);
-            }
-
-            if (string.IsNullOrEmpty(ApplicationType))
-            {
-                throw new Exception("Nenurodytas aplikacijos tipas.");
-            }
-
-            if (ApplicationVersion == null)
-            {
-                throw new Exception("Nenurodyta aplikacijos versija.");
             }
 
             _serviceClient.SetAppInfo(ApplicationType, ApplicationVersion);
