@@ -27,19 +27,19 @@ namespace StepLauncher
             try
             {
                 p = Process.GetProcessById(id);
+                // Polled, as Mono's WaitForExit returns at once for a process that is not our child.
+                while (!p.HasExited)
+                    Thread.Sleep(100);
             }
-            catch (ArgumentException)
+            catch (Exception)
             {
-                // An id that is not running, or that failed to parse and became 0, returns here so
-                // the commands run at once.
+                // An id that is not running, that failed to parse and became 0, or that can't be
+                // opened or waited on returns here so the commands run at once.
                 return;
             }
-            // Polled, as Mono's WaitForExit returns at once for a process that is not our child.
-            while (!p.HasExited)
-                Thread.Sleep(100);
         }
 
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
             try
             {
@@ -48,12 +48,12 @@ namespace StepLauncher
                     WaitProcess(StrToInt(args[0], 0));
                     // Pairs are built lazily, so Count, Take and Last each enumerate args again.
                     // An odd trailing path makes Skip(1).First() throw, and the catch in Main
-                    // swallows it.
+                    // reports it.
                     var exes = args.Skip(1).Partition(2)
                         .Select(x => new { path = x.First(), args = x.Skip(1).First() });
 
                     // With no pairs, Count is zero and Take(-1) yields nothing, then Last throws
-                    // into the empty catch.
+                    // into the catch.
                     foreach (var e in exes.Take(exes.Count() - 1))
                     {
                         Process p = Process.Start(e.path, e.args);
@@ -63,10 +63,12 @@ namespace StepLauncher
                     Process.Start(e2.path, e2.args);
                 }
             }
-            catch (Exception _)
+            catch (Exception ex)
             {
-
+                Console.Error.WriteLine(ex.Message);
+                return 1;
             }
+            return 0;
         }
     }
 
