@@ -1,4 +1,4 @@
-namespace 볽
+namespace GalsaTix
 {
     using System;
     using System.Collections.Generic;
@@ -31,13 +31,13 @@ namespace 볽
                 throw new ArgumentNullException(f.ah.변());
             }
             string id;
-            switch (GalsaTix.RuntimePlatform.RunningPlatform())
+            switch (RuntimePlatform.RunningPlatform())
             {
-                case GalsaTix.RuntimePlatform.Platform.Linux:
+                case RuntimePlatform.Platform.Linux:
                     id = GetLinuxId();
                     break;
 
-                case GalsaTix.RuntimePlatform.Platform.Mac:
+                case RuntimePlatform.Platform.Mac:
                     id = GetMacId();
                     break;
 
@@ -45,7 +45,7 @@ namespace 볽
                     id = GetWindowsId(drive);
                     break;
             }
-            return global::볽.봆.볽(id);
+            return Crypto.Md5(id);
         }
 
         private static string GetWindowsId(string drive)
@@ -135,7 +135,7 @@ namespace 볽
 
         private static string Hash(string value)
         {
-            return ToHexString(GalsaTix.Services.InternalCrypto.MD5.ComputeHash(Encoding.ASCII.GetBytes(value)));
+            return ToHexString(Services.InternalCrypto.MD5.ComputeHash(Encoding.ASCII.GetBytes(value)));
         }
 
         private static string ToHexString(IList<byte> bytes)
