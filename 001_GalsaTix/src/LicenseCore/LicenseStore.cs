@@ -11,7 +11,7 @@ namespace LicenseCore
     [Obfuscation(Exclude = false)]
     internal class LicenseStore
     {
-        private const string Marker = "alicc";
+        private const string LicenseCollectionExtension = "alicc";
 
         private string _path;
 
@@ -36,8 +36,7 @@ namespace LicenseCore
                 GalsaTix.GalsaTix firstRemote = licenses?.FirstOrDefault();
                 IEnumerable<GalsaTix.GalsaTix> localLicenses = this.ReadLocalLicenses(false);
                 IEnumerable<GalsaTix.GalsaTix> localLicensesFiltered = localLicenses?.Where((GalsaTix.GalsaTix x) => x.ApplicationType == applicationType);
-                bool noLocalLicense = localLicensesFiltered == null || !localLicensesFiltered.Any<GalsaTix.GalsaTix>();
-                if (noLocalLicense)
+                if (localLicensesFiltered == null || !localLicensesFiltered.Any<GalsaTix.GalsaTix>())
                 {
                     if (licenses == null)
                     {
@@ -48,8 +47,7 @@ namespace LicenseCore
                 }
                 else
                 {
-                    bool hasRemote = firstRemote != null;
-                    if (hasRemote)
+                    if (firstRemote != null)
                     {
                         File.WriteAllText(localLicensesFiltered.FirstOrDefault((GalsaTix.GalsaTix x) => x.CompanyCode == firstRemote.CompanyCode && !string.IsNullOrWhiteSpace(x.LicenseFilePath))?.LicenseFilePath ?? this.GetLicenseFilePath(null), content);
                         result = licenses;
@@ -66,8 +64,7 @@ namespace LicenseCore
             }
             catch (Exception)
             {
-                bool suppress = suppressExceptions;
-                if (suppress)
+                if (suppressExceptions)
                 {
                     result = null;
                 }
@@ -88,8 +85,7 @@ namespace LicenseCore
                 GalsaTix.GalsaTix firstRemote = licenses?.FirstOrDefault();
                 IEnumerable<GalsaTix.GalsaTix> localLicenses = this.ReadLocalLicenses(true);
                 IEnumerable<GalsaTix.GalsaTix> localLicensesFiltered = localLicenses?.Where((GalsaTix.GalsaTix x) => x.DeviceSerial == serialNr);
-                bool noLocalLicense = localLicensesFiltered == null || !localLicensesFiltered.Any<GalsaTix.GalsaTix>();
-                if (noLocalLicense)
+                if (localLicensesFiltered == null || !localLicensesFiltered.Any<GalsaTix.GalsaTix>())
                 {
                     if (licenses == null)
                     {
@@ -100,8 +96,7 @@ namespace LicenseCore
                 }
                 else
                 {
-                    bool noRemote = firstRemote == null;
-                    if (noRemote)
+                    if (firstRemote == null)
                     {
                         result = from x in localLicensesFiltered.OrderByDescending((GalsaTix.GalsaTix x) => x.Timestamp)
                                  group x by x.ApplicationType into x
@@ -117,8 +112,7 @@ namespace LicenseCore
             }
             catch (Exception)
             {
-                bool suppress = suppressExceptions;
-                if (suppress)
+                if (suppressExceptions)
                 {
                     result = null;
                 }
@@ -132,14 +126,12 @@ namespace LicenseCore
 
         private string GetLicenseFilePath(string fileName = null)
         {
-            bool noName = string.IsNullOrEmpty(fileName);
-            if (noName)
+            if (string.IsNullOrEmpty(fileName))
             {
                 fileName = string.Format(Serifis.Piece_007A, DateTime.Now);
             }
             string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            bool hasPath = !string.IsNullOrEmpty(this._path) && Directory.Exists(this._path);
-            if (hasPath)
+            if (!string.IsNullOrEmpty(this._path) && Directory.Exists(this._path))
             {
                 baseDirectory = this._path;
             }
@@ -158,8 +150,7 @@ namespace LicenseCore
             try
             {
                 XDocument doc = XDocument.Parse(LicenseCrypto.Decrypt(content, true));
-                bool otherApplication = !ignoreAppType && doc.Descendants(Serifis.SI_0040).First<XElement>().Value != this._applicationType;
-                if (otherApplication)
+                if (!ignoreAppType && doc.Descendants(Serifis.SI_0040).First<XElement>().Value != this._applicationType)
                 {
                     return null;
                 }
@@ -167,8 +158,7 @@ namespace LicenseCore
                 foreach (XElement xelement in doc.Descendants(Serifis.SI_005C))
                 {
                     GalsaTix.GalsaTix galsaTix = new GalsaTix.GalsaTix();
-                    bool read = galsaTix.Read(xelement);
-                    if (read)
+                    if (galsaTix.Read(xelement))
                     {
                         list.Add(galsaTix);
                         galsaTix.LicenseFilePath = null;
@@ -179,8 +169,7 @@ namespace LicenseCore
             }
             catch (Exception)
             {
-                bool rethrow = !suppressExceptions;
-                if (rethrow)
+                if (!suppressExceptions)
                 {
                     throw new Exception(Serifis.SI_0169);
                 }
@@ -193,11 +182,10 @@ namespace LicenseCore
         {
             try
             {
-                string text = File.ReadAllText(filePath);
-                IEnumerable<GalsaTix.GalsaTix> licenses = this.ParseLicenses(text, suppressExceptions, ignoreAppType);
-                bool empty = licenses == null || !licenses.Any<GalsaTix.GalsaTix>();
+                string content = File.ReadAllText(filePath);
+                IEnumerable<GalsaTix.GalsaTix> licenses = this.ParseLicenses(content, suppressExceptions, ignoreAppType);
                 IEnumerable<GalsaTix.GalsaTix> result;
-                if (empty)
+                if (licenses == null || !licenses.Any<GalsaTix.GalsaTix>())
                 {
                     result = null;
                 }
@@ -213,8 +201,7 @@ namespace LicenseCore
             }
             catch (Exception)
             {
-                bool rethrow = !suppressExceptions;
-                if (rethrow)
+                if (!suppressExceptions)
                 {
                     throw new Exception(Serifis.SI_0169);
                 }
@@ -227,15 +214,14 @@ namespace LicenseCore
         {
             try
             {
-                string text = AppDomain.CurrentDomain.BaseDirectory;
-                bool hasPath = !string.IsNullOrEmpty(this._path) && Directory.Exists(this._path);
-                if (hasPath)
+                string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                if (!string.IsNullOrEmpty(this._path) && Directory.Exists(this._path))
                 {
-                    text = this._path;
+                    baseDirectory = this._path;
                 }
                 DriveInfo[] drives = DriveInfo.GetDrives();
-                string[] array = drives.Where((DriveInfo x) => x.IsReady && x.DriveType == DriveType.Removable).SelectMany((DriveInfo drive) => Directory.EnumerateFiles(drive.RootDirectory.Name, Serifis.Piece_007E), (DriveInfo drv, string lic) => lic).ToArray<string>();
-                return array.Concat(Directory.EnumerateFiles(text, Serifis.Piece_007E));
+                string[] removableLicenses = drives.Where((DriveInfo x) => x.IsReady && x.DriveType == DriveType.Removable).SelectMany((DriveInfo drive) => Directory.EnumerateFiles(drive.RootDirectory.Name, Serifis.Piece_007E), (DriveInfo drv, string lic) => lic).ToArray<string>();
+                return removableLicenses.Concat(Directory.EnumerateFiles(baseDirectory, Serifis.Piece_007E));
             }
             catch (Exception)
             {
