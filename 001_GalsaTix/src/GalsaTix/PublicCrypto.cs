@@ -19,8 +19,7 @@ namespace GalsaTix
         static string ComputeMd5Hash(string plainString)
         {
             byte[] hash = MD5.ComputeHash(new System.IO.MemoryStream(Encoding.UTF8.GetBytes(plainString)));
-            string cipherText = (from tb in hash select tb).Aggregate(Serifis.SI_022C, (hex, b) => hex + string.Format(Serifis.SI_0061, b));
-            return cipherText;
+            return hash.Aggregate(Serifis.SI_022C, (hex, b) => hex + string.Format(Serifis.SI_0061, b));
         }
 
         [Obfuscation(Exclude = false)]

@@ -16,12 +16,10 @@ namespace LicenseCore
 		public static string ComputeMd5(string input)
 		{
 			byte[] hash = MD5.ComputeHash(Encoding.UTF8.GetBytes(input));
-			string text = (from item in hash
-						   select item).Aggregate(Serifis.SI_022C, delegate (string hex, byte b)
-						   {
-							   return hex + string.Format(Serifis.SI_0061, b);
-						   });
-			return text;
+			return hash.Aggregate(Serifis.SI_022C, delegate (string hex, byte b)
+			{
+				return hex + string.Format(Serifis.SI_0061, b);
+			});
 		}
 
 		public static string Decrypt(string cipherText, bool hashKey)
