@@ -217,7 +217,7 @@ namespace GalsaTix
 
                     Exception ex;
                     
-                    var newContent = internet.ServerInterface(license.LicenseId, license.Timestamp, isConnection, out ex);
+                    var newContent = internet.UpdateLicense(license.LicenseId, license.Timestamp, isConnection, out ex);
                     
                     if (ex != null && !expire)
                     {
@@ -264,7 +264,7 @@ namespace GalsaTix
         /// <returns>Atnaujintas licencijų sąrašas</returns>
         internal GalsaTix[] UpdateByAppId([NotNull] string appId, bool expire = true)
         {
-            var dataString = new Internet().ServerInterface(appId);
+            var dataString = new Internet().UpdateLicenseByAppId(appId);
             var licenses = _licenseManager.GetOnlineLicenseByAppId(appId, dataString, expire);
             return licenses == null ? null : licenses.ToArray();
         }
@@ -272,15 +272,15 @@ namespace GalsaTix
         /// <summary>
         /// Atnaujina licenciją internete. 
         /// </summary>
-        /// <param name="licenseId">Licencijos failo kelias</param>
+        /// <param name="licenseFile">Licencijos failo kelias</param>
         /// <param name="expire">Jei true - klaidos nutylimos, jei false - metamos išimtys</param>
         /// <returns>Licencijos klasės objektas, gautas is interneto duomenų bazės</returns>
         [CanBeNull]
-        internal GalsaTix Update([NotNull] string licenseId, bool expire = true)
+        internal GalsaTix Update([NotNull] string licenseFile, bool expire = true)
         {
             try
             {
-                var license = ReadLicenseFromFile(licenseId, expire);
+                var license = ReadLicenseFromFile(licenseFile, expire);
                 
                 if (license == null)
                 {
@@ -294,7 +294,7 @@ namespace GalsaTix
 
                 Exception ex;
                 
-                var newContent = new Internet().ServerInterface(license.LicenseId, license.Timestamp, out ex);
+                var newContent = new Internet().UpdateLicense(license.LicenseId, license.Timestamp, out ex);
                 
                 if (ex != null && !expire)
                 {
@@ -308,9 +308,9 @@ namespace GalsaTix
 
                 if (!string.IsNullOrEmpty(newContent))
                 {
-                    File.WriteAllText(licenseId, newContent);
+                    File.WriteAllText(licenseFile, newContent);
 
-                    license = ReadLicenseFromFile(licenseId, expire);
+                    license = ReadLicenseFromFile(licenseFile, expire);
                 }
 
                 if (!CloseEventFlag)

@@ -56,7 +56,7 @@ namespace GalsaTix.Services
         }
 
         [CanBeNull]
-        internal string ServerInterface([NotNull] string name, [NotNull] string licenseCode)
+        internal string TryRequestLicense([NotNull] string name, [NotNull] string licenseCode)
         {
             if (name == null)
             {
@@ -142,13 +142,13 @@ namespace GalsaTix.Services
         }
 
         [CanBeNull]
-        internal string ServerInterface([NotNull] string id, DateTime timestamp, out Exception exception)
+        internal string UpdateLicense([NotNull] string id, DateTime timestamp, out Exception exception)
         {
-            return ServerInterface(id, timestamp, false, out exception);
+            return UpdateLicense(id, timestamp, false, out exception);
         }
 
         [CanBeNull]
-        internal string ServerInterface([NotNull] string id, DateTime timestamp, bool isConnection, out Exception exception)
+        internal string UpdateLicense([NotNull] string id, DateTime timestamp, bool isConnection, out Exception exception)
         {
             if (id == null)
             {
@@ -195,7 +195,7 @@ namespace GalsaTix.Services
             }
         }
 
-        internal void ServerInterface([NotNull] string name, [NotNull] string licenseCode, [NotNull] string hardwareId)
+        internal void SendExportRequest([NotNull] string name, [NotNull] string licenseCode, [NotNull] string hardwareId)
         {
             if (name == null)
             {
@@ -294,7 +294,7 @@ namespace GalsaTix.Services
         }
 
         [NotNull]
-        internal string ServerInterface([NotNull] string appId)
+        internal string UpdateLicenseByAppId([NotNull] string appId)
         {
             if (appId == null)
             {
